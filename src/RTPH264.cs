@@ -75,6 +75,7 @@ namespace RTPLib
                     case NAL_TYPE.I_SLICE:
                         MakeSliceRtpPkt(ref MediaList, frame, nal, rtpHeader);
                         break;
+                    case NAL_TYPE.P_SLICE_1:
                     case NAL_TYPE.P_SLICE:
                         // Only the first P slice in a frame is split into FU-A packets. Later P
                         // slices are sent whole, each in one packet.
@@ -180,7 +181,7 @@ namespace RTPLib
                     byte[] src = new byte[nRtpHeaderSize + nFuIndicatorSize + remainPayloadLength];
 
                     FuIndicator[0] = (byte)(((frame.m_btFrame[nal.Start] & 0xE0) | (0x1C)));
-                    FuIndicator[1] = (byte)(((frame.m_btFrame[nal.Start] & 0x1F) | (0x40)));
+                    FuIndicator[1] = (byte)(((frame.m_btFrame[nal.Start] & 0x1F) | (bFirst ? 0xC0 : 0x40)));
 				    /* is last?, is first?, nal type copy FU indicator field */
                     Buffer.BlockCopy(FuIndicator, 0, src, nRtpHeaderSize, 2);
                     Buffer.BlockCopy(frame.m_btFrame, (int)dstOffset, 

@@ -103,9 +103,11 @@ namespace RTPLib
             {
                 switch (nal.TYPE)
                 {
+                    case NAL_TYPE.SPS_1:
                     case NAL_TYPE.SPS:
                         MakeSpsRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         break;
+                    case NAL_TYPE.PPS_1:
                     case NAL_TYPE.PPS:
                         MakeSpsRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         break;

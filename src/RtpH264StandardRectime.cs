@@ -93,8 +93,7 @@ namespace RTPLib
         }
 		
 		/// <summary>
-		/// Unlike GetH264, the header lacks the extension bit (0x80), while each packet still
-		/// carries the 16 extension bytes. It also uses the shorter NAL scan.
+		/// Same as GetH264, but with the shorter NAL scan.
 		/// </summary>
 		public static List<byte[]> GetH264_2(MediaObj MedObj, ref UInt16 nSeqNum, UInt32 rectime, Int16 timezone)
         {
@@ -105,7 +104,7 @@ namespace RTPLib
             int cnt = 0;
 
             rtpHeader = new RTP_STANDARD_HEADER_EX_REC_TIME();
-            rtpHeader.nRTPHead = 0x6280;	// Payload Type: 98
+            rtpHeader.nRTPHead = 0x6290;	// Payload Type: 98
             rtpHeader.nSeqNumber = nSeqNum;
             rtpHeader.nTimeStamp = frame.m_nTimeStamp * 90;
             rtpHeader.nSyncSrcID = MedObj.m_nMediaID;
@@ -122,9 +121,11 @@ namespace RTPLib
             {
                 switch (item.TYPE)
                 {
+                    case NAL_TYPE.SPS_1 :
                     case NAL_TYPE.SPS:
                         MakeSpsRtpPkt(ref MediaList, frame, item, ref rtpHeader);
                         break;
+                    case NAL_TYPE.PPS_1 :
                     case NAL_TYPE.PPS:
                         MakeSpsRtpPkt(ref MediaList, frame, item, ref rtpHeader);
                         break;

@@ -45,14 +45,14 @@ namespace RTPLib
 
             foreach (H265NALUnit nal in nalus)
             {
-                // Key-frame units are sent right away as single or fragmented packets and never
-                // join an aggregation. Any small units already collected wait until the next large
-                // unit or the end of the frame, so they can go out after a key-frame unit that
-                // came later in the frame.
+                // Key-frame units never join an aggregation. The small units collected before one
+                // are sent first, so units leave in frame order.
                 switch (nal.TYPE)
                 {
                     case H265_NAL_UNIT_TYPE.NAL_IDR_W_RADL:
                     case H265_NAL_UNIT_TYPE.NAL_IDR_N_LP:
+                        if (AggregationList.Count > 0) MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                        AggregationList.Clear();
                         if (nal.Length > nFuPayloadSize)
                         {
                             MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref zHdr);
@@ -192,9 +192,9 @@ namespace RTPLib
                 rtpArrayLength += nal.Length;
                 nalSize += 1;
             }
-            // The last group is emitted only when it is under 1400 bytes. Otherwise it is only
+            // The last group is emitted when it is at most 1400 bytes. Otherwise it is only
             // logged, and its units produce no packet.
-            if (rtpArrayLength < nFuPayloadSize) //data[key]의 size가 nFuPayloadSize(1400)보다 작다면
+            if (rtpArrayLength <= nFuPayloadSize) //data[key]의 size가 nFuPayloadSize(1400) 이하라면
             {
                 AggregationIndexList.Add(rtpNalStart, new KeyValuePair<uint, uint>(nalSize, rtpArrayLength));
                 rtpNalStart += 1;

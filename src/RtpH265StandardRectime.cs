@@ -58,6 +58,8 @@ namespace RTPLib
                 {
                     case H265_NAL_UNIT_TYPE.NAL_IDR_W_RADL:
                     case H265_NAL_UNIT_TYPE.NAL_IDR_N_LP:
+                        if (AggregationList.Count > 0) MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                        AggregationList.Clear();
                         if (nal.Length > nFuPayloadSize)
                         {
                             MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref zHdr);
@@ -181,8 +183,8 @@ namespace RTPLib
                 rtpArrayLength += nal.Length;
                 nalSize += 1;
             }
-            // If the last group reaches 1400 bytes, it is only logged and its units are not sent.
-            if (rtpArrayLength < nFuPayloadSize) //data[key]의 size가 nFuPayloadSize(1400)보다 작다면
+            // If the last group is over 1400 bytes, it is only logged and its units are not sent.
+            if (rtpArrayLength <= nFuPayloadSize) //data[key]의 size가 nFuPayloadSize(1400) 이하라면
             {
                 AggregationIndexList.Add(rtpNalStart, new KeyValuePair<uint, uint>(nalSize, rtpArrayLength));
                 rtpNalStart += 1;

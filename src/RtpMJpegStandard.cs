@@ -420,7 +420,7 @@ namespace RTPLib
                 byte[] headerData=null;
                 if (bFirst)
                 {
-                    headerData = new Byte[nRtpPackSize];
+                    headerData = new Byte[nRtpHeaderSize + nJPEGHeaderSize + 132 + Math.Min(remain, 1258)];
                     
                     RtpHeaderCopy(ref rtpHeader, ref headerData);
                     JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);
@@ -428,7 +428,7 @@ namespace RTPLib
                     JpegQuantizationTableCopy(jpegQuantizationTable, ref headerData, 24);
 
                     // 1414 - 12 - 12 - 132 = 1258 bytes of scan data fit in the first packet.
-                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + nJPEGHeaderSize + 132, 1258);
+                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + nJPEGHeaderSize + 132, Math.Min(remain, 1258));
                     frameStart += 1258;
                     remain -= 1258;
                     fragmentOffset += 1258;
@@ -486,7 +486,7 @@ namespace RTPLib
                 byte[] headerData = null;
                 if (bFirst)
                 {
-                    headerData = new Byte[nRtpPackSize];
+                    headerData = new Byte[nRtpHeaderSize + jpegHeaderSize + 132 + Math.Min(remain, 1262)];
                     {
                         RtpHeaderCopy(ref rtpHeader, ref headerData);//RTPéêñ„ç 12byte
 						JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);//JPEGRTPéêñ„ç 8byte
@@ -495,7 +495,7 @@ namespace RTPLib
                
 
                     // 1414 - 12 - 8 - 132 = 1262 bytes of scan data fit in the first packet.
-                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + jpegHeaderSize + 132, 1262); 
+                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + jpegHeaderSize + 132, Math.Min(remain, 1262)); 
          
                     frameStart += 1262;
                     remain -= 1262;
@@ -504,9 +504,7 @@ namespace RTPLib
                 }
                 else if (remain < nValidPayloadSize)
                 {
-                    // The allocation uses the 12-byte JPEG header size while the data starts after
-                    // 8 bytes, so this packet has 4 trailing bytes left at zero.
-                    headerData = new Byte[remain + nRtpHeaderSize + nJPEGHeaderSize]; 
+                    headerData = new Byte[remain + nRtpHeaderSize + jpegHeaderSize]; 
                     { 
                         RtpHeaderCopy(ref rtpHeader, ref headerData);
                         JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);

@@ -385,7 +385,7 @@ namespace RTPLib
 
                 if(bFirst)
                 {
-                    src = new byte[nRtpPackSize];
+                    src = new byte[nRtpHeaderSize + nJPEGHeaderSize + nJpegQuantizationTableSize + Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize)];
 
                     RtpHeaderCopy(ref rtpHeader, ref src);
                     // The first packet starts with fragment offset 0.
@@ -393,7 +393,7 @@ namespace RTPLib
                     JpegRestartMarkerHeaderCopy(jpegRestartMarkerHeader, ref src, nRtpHeaderSize + nJpegMainHeaderSize);
                     JpegQuantizationTableCopy(jpegQuantizationTable, ref src, nJpegMainHeaderSize + nJpegRestartMarkerHeaderSize + nRtpHeaderSize);
                     Buffer.BlockCopy(frame.m_btFrame, nSrcCopyIndex, src,
-                            nRtpHeaderSize + nJPEGHeaderSize + nJpegQuantizationTableSize, nRtpPayloadSize - nJpegQuantizationTableSize);
+                            nRtpHeaderSize + nJPEGHeaderSize + nJpegQuantizationTableSize, Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize));
 
                     nSrcCopyIndex += nRtpPayloadSize - nJpegQuantizationTableSize;
                     payloadLen -= nRtpPayloadSize - nJpegQuantizationTableSize;
@@ -456,13 +456,13 @@ namespace RTPLib
 
                 if (bFirst)
                 {
-                    src = new byte[nRtpPackSize];
+                    src = new byte[nRtpHeaderSize + emptyHuffmanLength + nJpegQuantizationTableSize + Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize + 4)];
 
                     RtpHeaderCopy(ref rtpHeader, ref src);
                     JpegMainHeaderCopy(jpegMainHeader, ref src, offset);
                     JpegQuantizationTableCopy(jpegQuantizationTable, ref src, nRtpHeaderSize + nJpegMainHeaderSize);
                     Buffer.BlockCopy(frame.m_btFrame, nSrcCopyIndex, src,
-                            nRtpHeaderSize + emptyHuffmanLength + nJpegQuantizationTableSize, nRtpPayloadSize - nJpegQuantizationTableSize + 4);
+                            nRtpHeaderSize + emptyHuffmanLength + nJpegQuantizationTableSize, Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize + 4));
 
                     nSrcCopyIndex += nRtpPayloadSize - nJpegQuantizationTableSize + 4;
                     payloadLen -= nRtpPayloadSize - nJpegQuantizationTableSize + 4;
@@ -471,7 +471,7 @@ namespace RTPLib
                 }
                 else if (payloadLen < nSingleRTPPayloadSize)
                 {
-                    src = new byte[payloadLen + nRtpHeaderSize + nJPEGHeaderSize];
+                    src = new byte[payloadLen + nRtpHeaderSize + emptyHuffmanLength];
 
                     RtpHeaderCopy(ref rtpHeader, ref src);
                     JpegMainHeaderCopy(jpegMainHeader, ref src, offset);
