@@ -49,17 +49,16 @@ namespace RTPLib.Tests
         public void Small_units_are_aggregated_up_to_1400_bytes_and_large_ones_fragmented_in_frame_order(bool rectime)
         {
             byte[][] units = { Unit(100, 0x02, 0x01), Unit(2000, 0x02, 0x01), Unit(700, 0x02, 0x01), Unit(700, 0x02, 0x01) };
-            MediaObj media = Video(AnnexB(units));
-            ushort seq = 0;
-            List<byte[]> packets = GetH265(rectime, media, ref seq);
+            List<byte[]> packets = GetH265(rectime, Video(AnnexB(units)));
             int headerSize = rectime ? 28 : 12;
 
             Assert.Equal(new[] { 48, 49, 49, 48 }, packets.Select(p => p[headerSize] >> 1));
             Assert.Equal(units, H265Units(packets, headerSize));
         }
 
-        static List<byte[]> GetH265(bool rectime, MediaObj media, ref ushort seq)
+        static List<byte[]> GetH265(bool rectime, MediaObj media)
         {
+            ushort seq = 0;
             return rectime ? RtpH265StandardRectime.GetH265(media, ref seq, RecTime, Zone) : RtpH265Standard.GetH265(media, ref seq);
         }
     }
