@@ -139,7 +139,7 @@ namespace RTPLib
                 }
             }
             /* Last FU (A)'s end is last index */
-            nalList[nalList.Count - 1].End = (uint)(frame.nLength - 1);
+            if (nalList.Count > 0) nalList[nalList.Count - 1].End = (uint)(frame.nLength - 1);
             return nalList;
         }
 
@@ -162,7 +162,8 @@ namespace RTPLib
         /// <summary>
         /// Splits the NAL body, minus its header byte, into FU-A fragments of 1414 bytes. The NAL
         /// header's F and NRI bits form the FU indicator (type 28) and its type goes in the FU
-        /// header.
+        /// header. A NAL that fits in one fragment is sent whole, as one FU may not carry both the
+        /// start and end bits.
         /// </summary>
         private static void MakeSliceRtpPkt(ref List<byte[]> MediaList, VideoFrame frame, NALUnit nal, CS_RTP_HEADER_PACKET rtpHeader)
         {
@@ -178,10 +179,15 @@ namespace RTPLib
 			    /* Check if last packet */
                 if (remainPayloadLength < nFuPayloadSize)
                 {
+                    if (bFirst)
+                    {
+                        MakeSpsRtpPkt(ref MediaList, frame, nal, rtpHeader);
+                        break;
+                    }
                     byte[] src = new byte[nRtpHeaderSize + nFuIndicatorSize + remainPayloadLength];
 
                     FuIndicator[0] = (byte)(((frame.m_btFrame[nal.Start] & 0xE0) | (0x1C)));
-                    FuIndicator[1] = (byte)(((frame.m_btFrame[nal.Start] & 0x1F) | (bFirst ? 0xC0 : 0x40)));
+                    FuIndicator[1] = (byte)(((frame.m_btFrame[nal.Start] & 0x1F) | (0x40)));
 				    /* is last?, is first?, nal type copy FU indicator field */
                     Buffer.BlockCopy(FuIndicator, 0, src, nRtpHeaderSize, 2);
                     Buffer.BlockCopy(frame.m_btFrame, (int)dstOffset, 

@@ -6,7 +6,7 @@ namespace RTPLib
 {
 	/// <summary>
 	/// Splits one H.264 frame into RTP packets. Parameter sets and later slices are sent as single
-	/// NAL packets, and the first slice is fragmented into FU-A packets.
+	/// NAL packets, and a first slice too long for one is fragmented into FU-A packets.
 	/// </summary>
 	public class RtpH264Standard
 	{
@@ -178,9 +178,9 @@ namespace RTPLib
                 }
             }
 
-            // The last unit runs to the end of the frame. An empty list throws here, so a frame
-            // must contain at least one recognised start code.
-            nalUnits[nalUnits.Count - 1].End = (uint)(frame.nLength - 1);
+            // The last unit runs to the end of the frame. A frame with no recognised start code
+            // gives an empty list, and no packet.
+            if (nalUnits.Count > 0) nalUnits[nalUnits.Count - 1].End = (uint)(frame.nLength - 1);
 
             return nalUnits;
         }
@@ -228,7 +228,7 @@ namespace RTPLib
                 if (i > 120) break;
             }
 
-            nalUnits[nalUnits.Count - 1].End = (uint)(frame.nLength - 1);
+            if (nalUnits.Count > 0) nalUnits[nalUnits.Count - 1].End = (uint)(frame.nLength - 1);
 
             return nalUnits;
         }
@@ -246,7 +246,7 @@ namespace RTPLib
 		/// <summary>
 		/// FU-A fragmentation. The NAL header byte is replaced by an indicator that keeps its NRI
 		/// bits, and a FU header that carries the type with start (0x80) and end (0x40) flags. A
-		/// NAL that fits in one fragment gets both flags (0xC0).
+		/// NAL that fits in one fragment is sent whole, as one FU may not carry both flags.
 		/// </summary>
 		static void MakeSliceRtpPkt(ref List<Byte[]> MediaList, VideoFrame frame, NALUnit nal, ref RTP_STANDARD_HEADER rtpHeader)
         {
@@ -260,15 +260,12 @@ namespace RTPLib
 				byte[] data;
 				if (dataSize < nFuPayloadSize)
 				{
-                    data = new byte[nRtpHeaderSize + nFuIndicatorSize + dataSize];
-
 					byte[] header = new byte[2];
 
 					if (first)
 					{
-						header[0] = (byte)((frame.m_btFrame[nal.Start] & 0xe0) | (int)NAL_TYPE.FU_A);
-						header[1] = (byte)((frame.m_btFrame[nal.Start] & 0x1f) | 0xC0);
-						first = false;
+						MakeSpsRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
+						break;
 					}
 					else
 					{
@@ -276,6 +273,7 @@ namespace RTPLib
 						header[1] = (byte)((frame.m_btFrame[nal.Start] & 0x1f) | 0x40);
 					}
 
+                    data = new byte[nRtpHeaderSize + nFuIndicatorSize + dataSize];
                     Buffer.BlockCopy(header, 0, data, nRtpHeaderSize, 2);  //Indicator Fu_header
                     Buffer.BlockCopy(frame.m_btFrame, (int)dataStart, data, nRtpHeaderSize + nFuIndicatorSize, (int)dataSize);  //데이터
                     // The RTP header is written last, so this call also advances the sequence

@@ -157,8 +157,8 @@ namespace RTPLib
         /// <summary>
         /// Splits a frame into NAL units by finding 00 00 01 start codes followed by one of the
         /// listed header bytes. Start points just past the start code, at the NAL header byte. End
-        /// is inclusive and includes any leading zero of the next unit's 4-byte start code. Throws
-        /// if no unit is found, because nal is then empty at the final End assignment.
+        /// is inclusive and includes any leading zero of the next unit's 4-byte start code. A frame
+        /// with no unit found gives an empty list.
         /// </summary>
         private static List<NALUnit> GetNalUnitList(VideoFrame frame)
         {
@@ -190,7 +190,7 @@ namespace RTPLib
                 }
             }
 
-            nal[nal.Count - 1].End = (UInt32)(frame.nLength - 1);
+            if (nal.Count > 0) nal[nal.Count - 1].End = (UInt32)(frame.nLength - 1);
             return nal;
         }
 			
@@ -234,7 +234,7 @@ namespace RTPLib
             }
 
 
-            nal[nal.Count - 1].End = (UInt32)(frame.nLength - 1);
+            if (nal.Count > 0) nal[nal.Count - 1].End = (UInt32)(frame.nLength - 1);
 
             return nal;
         }
@@ -257,7 +257,8 @@ namespace RTPLib
         /// FU-A fragmentation. The original NAL header byte is not copied. Its NRI bits go into the
         /// FU indicator (type 28), and its type goes into the FU header. The payload starts one
         /// byte after the header. For example, a 3001-byte NAL carries 3000 payload bytes, giving
-        /// two 1400-byte fragments and a 200-byte last one.
+        /// two 1400-byte fragments and a 200-byte last one. A NAL that fits in one fragment is sent
+        /// whole, as one FU may not carry both the start and end bits.
         /// </summary>
         private static void MakeSliceRtpPkt(ref List<byte[]> MediaList, VideoFrame frame, NALUnit nal, ref RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader)
         {
@@ -293,14 +294,10 @@ namespace RTPLib
                 pos += (UInt32)nFuPayloadSize;
             }
 
-            byte[] lastPkt = new byte[nRtpHeaderSize + nFuIndicatorSize + tmp];
-
             if (bStart == true)
             {
-                fuIndicator[0] = (byte)((frame.m_btFrame[nal.Start] & 0xE0) | 28);
-                // 192 sets both the start and end bits, for a unit that fits in a single fragment.
-                fuIndicator[1] = (byte)((frame.m_btFrame[nal.Start] & 0x1F) | 192);
-                bStart = false;
+                MakeSpsRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
+                return;
             }
             else
             {
@@ -309,6 +306,7 @@ namespace RTPLib
                 fuIndicator[1] = (byte)((frame.m_btFrame[nal.Start] & 0x1F) | 64);
             }
 
+            byte[] lastPkt = new byte[nRtpHeaderSize + nFuIndicatorSize + tmp];
             Buffer.BlockCopy(fuIndicator, 0, lastPkt, nRtpHeaderSize, nFuIndicatorSize);
             Buffer.BlockCopy(frame.m_btFrame, (int)pos, lastPkt,
                 nRtpHeaderSize + nFuIndicatorSize, (int)tmp);

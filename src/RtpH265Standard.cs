@@ -116,8 +116,7 @@ namespace RTPLib
         /// Finds 00 00 01 start codes and records each unit from its first header byte. A unit's
         /// End is the byte before the next start code, and the last unit runs to the end of the
         /// frame. A start code with a type above 40 does not split the data, so its bytes stay with
-        /// the unit before it. If no start code is found, the list is empty and the final index
-        /// throws.
+        /// the unit before it. If no start code is found, the list is empty and no packet is made.
         /// </summary>
         private static List<H265NALUnit> GetNalUnitList(VideoFrame frame)
         {
@@ -149,7 +148,7 @@ namespace RTPLib
                     }
                 }
             }
-            nalus[nalus.Count - 1].End = (uint)(frame.nLength - 1);
+            if (nalus.Count > 0) nalus[nalus.Count - 1].End = (uint)(frame.nLength - 1);
 
             return nalus;
         }
@@ -212,6 +211,12 @@ namespace RTPLib
                 uint start = end;
                 KeyValuePair<uint, uint> value = data.Value;
                 end = value.Key;
+                // An aggregation packet carries at least two units, so a group of one goes alone.
+                if (end - start == 1)
+                {
+                    MakeSingleRtpPkt(ref MediaList, frame, NalUnitList[(int)start], ref rtpHeader);
+                    continue;
+                }
 
                 // For example, two units of 300 and 500 bytes give 12 + 2 + 2*2 + 800 = 818 bytes.
                 byte[] MediaStream = new byte[nRtpHeaderSize + nPayloadHeaderSize + (nNalUnitLengthSize * (end - start)) + value.Value];
@@ -294,20 +299,19 @@ namespace RTPLib
                 // exactly 1400 sends a full fragment and then one with no data.
                 if (remainSize < nFuPayloadSize)
                 {
-                    byte[] MediaStream = new byte[nRtpHeaderSize + nPayloadHeaderSize + nFuHeaderSize + remainSize];
-
                     if (bStartbit)
                     {
-                        // When the whole unit fits in one fragment, that fragment has both the
-                        // start and end bits set.
-                        rtpFuHeader[0] |= 0xC0; //1100 0000, SE Bit Set
-                        bStartbit = false;
+                        // When the whole unit fits in one fragment, it is sent alone, as one FU
+                        // may not have both the start and end bits set.
+                        MakeSingleRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
+                        break;
                     }
                     else
                     {
                         rtpFuHeader[0] &= 0x7F;  //Reset Start Bit, 0111 1111
                         rtpFuHeader[0] |= 0x40; //Set End Bit, 0100 0000
                     }
+                    byte[] MediaStream = new byte[nRtpHeaderSize + nPayloadHeaderSize + nFuHeaderSize + remainSize];
                     Buffer.BlockCopy(NalUnitHeader, 0, MediaStream, nRtpHeaderSize, nPayloadHeaderSize);
                     Buffer.BlockCopy(rtpFuHeader, 0, MediaStream, nRtpHeaderSize + nPayloadHeaderSize, nFuHeaderSize);
                     Buffer.BlockCopy(frame.m_btFrame, (int)start, MediaStream, nRtpHeaderSize + nPayloadHeaderSize + nFuHeaderSize, (int)remainSize);

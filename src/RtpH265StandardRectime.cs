@@ -118,7 +118,7 @@ namespace RTPLib
             
         /// <summary>
         /// A type above 40 does not start a new unit, so its bytes stay with the unit before it.
-        /// With no start code at all, the last-index write throws.
+        /// With no start code at all, the list is empty and no packet is made.
         /// </summary>
         private static List<H265NALUnit> GetNalUnitList(VideoFrame frame)
         {
@@ -147,7 +147,7 @@ namespace RTPLib
                     }
                 }
             }
-            nalus[nalus.Count - 1].End = (uint)(frame.nLength - 1);
+            if (nalus.Count > 0) nalus[nalus.Count - 1].End = (uint)(frame.nLength - 1);
 
             return nalus;
         }
@@ -202,6 +202,12 @@ namespace RTPLib
                 uint start = end;
                 KeyValuePair<uint, uint> value = data.Value;
                 end = value.Key;
+                // An aggregation packet carries at least two units, so a group of one goes alone.
+                if (end - start == 1)
+                {
+                    MakeSingleRtpPkt(ref MediaList, frame, NalUnitList[(int)start], ref rtpHeader);
+                    continue;
+                }
 
                 // For example, units of 300 and 500 bytes give 28 + 2 + 4 + 800 = 834 bytes.
                 byte[] MediaStream = new byte[nRtpHeaderSize + nPayloadHeaderSize + (nNalUnitLengthSize * (end - start)) + value.Value];
@@ -276,18 +282,19 @@ namespace RTPLib
                 // ends with an empty final fragment.
                 if (remainSize < nFuPayloadSize)
                 {
-                    byte[] MediaStream = new byte[nRtpHeaderSize + nPayloadHeaderSize + nFuHeaderSize + remainSize];
-
                     if (bStartbit)
                     {
-                        rtpFuHeader[0] |= 0xC0; //1100 0000, SE Bit Set
-                        bStartbit = false;
+                        // A unit that fits in one fragment is sent alone, as one FU may not have
+                        // both the start and end bits set.
+                        MakeSingleRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
+                        break;
                     }
                     else
                     {
                         rtpFuHeader[0] &= 0x7F;  //Reset Start Bit, 0111 1111
                         rtpFuHeader[0] |= 0x40; //Set End Bit, 0100 0000
                     }
+                    byte[] MediaStream = new byte[nRtpHeaderSize + nPayloadHeaderSize + nFuHeaderSize + remainSize];
                     Buffer.BlockCopy(NalUnitHeader, 0, MediaStream, nRtpHeaderSize, nPayloadHeaderSize);
                     Buffer.BlockCopy(rtpFuHeader, 0, MediaStream, nRtpHeaderSize + nPayloadHeaderSize, nFuHeaderSize);
                     Buffer.BlockCopy(frame.m_btFrame, (int)start, MediaStream, nRtpHeaderSize + nPayloadHeaderSize + nFuHeaderSize, (int)remainSize);

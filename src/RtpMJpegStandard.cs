@@ -49,8 +49,9 @@ namespace RTPLib
 
 
             // The order matters. ParseJpegImage fills headerSize, payloadLength, type and dri, and
-            // the two calls after it read those values.
-            ParseJpegImage(frame, ref jpegInfo, ref jpegQuantizationTable);
+            // the two calls after it read those values. A frame it cannot parse gives no packet.
+            if (!ParseJpegImage(frame, ref jpegInfo, ref jpegQuantizationTable))
+                return MediaList;
             SetParamsFromHeader(frame, jpegInfo, ref jpegMainHeader, ref jpegRestartMarkerHeader);
             SetQuantizationTable(frame, jpegInfo, ref jpegQuantizationTable);
 
@@ -213,7 +214,7 @@ namespace RTPLib
 
         /// <summary>
         /// Walks the JPEG markers up to SOS. It returns true only when SOS is reached, and any byte
-        /// that is not a marker where one is expected returns false. The callers ignore the result.
+        /// that is not a marker where one is expected returns false.
         /// </summary>
         static bool ParseJpegImage(VideoFrame frame, ref JPEG_INFO jpegInfo, ref JPEG_QUANTIZATION_TABLE jpegQuantizationTable)
         {
@@ -463,7 +464,7 @@ namespace RTPLib
                 MediaList.Add(headerData);
                 
             }
-            while (remain >= 0);
+            while (remain > 0);
         }
 
         /// <summary>
@@ -527,7 +528,7 @@ namespace RTPLib
                 }
                 MediaList.Add(headerData);
             }
-            while (remain >= 0);
+            while (remain > 0);
         }
 
         //rtp í¨ê}Ç∏ÇÈä÷êî

@@ -55,8 +55,10 @@ namespace RTPLib
             jpegQuantizationTable.table = new byte[128];
 
             // ParseJpegImage must run first because it fills headerSize, payloadLength, dri and
-            // type. The header setters below read all of these.
-            ParseJpegImage(frame, ref jpegInfo, ref jpegQuantizationTable);
+            // type. The header setters below read all of these. A frame that it cannot parse gives
+            // no packet.
+            if (!ParseJpegImage(frame, ref jpegInfo, ref jpegQuantizationTable))
+                return MediaList;
 
             /* Jpeg Main Header Setting */
             SetParamsFromHeader(frame, jpegInfo, ref jpegMainHeader, ref jpegRestartMakerHeader);
@@ -428,7 +430,7 @@ namespace RTPLib
                 }
 
                 MediaList.Add(src);
-            } while(payloadLen >= 0);
+            } while(payloadLen > 0);
         }
 
         /// <summary>
@@ -495,7 +497,7 @@ namespace RTPLib
                 }
 
                 MediaList.Add(src);
-            } while (payloadLen >= 0);
+            } while (payloadLen > 0);
         }
 
         /// <summary>

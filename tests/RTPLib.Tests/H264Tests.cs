@@ -35,7 +35,7 @@ namespace RTPLib.Tests
             List<byte[]> packets = RtpH264Standard.GetH264_2(Video(frame, FRAME_TYPE.PFRAME), ref seq);
 
             Assert.Single(packets);
-            Assert.Equal(frame[3..], JoinFuA(packets, 12));
+            Assert.Equal(frame[3..], packets[0][12..]);
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace RTPLib.Tests
                 Assert.Equal(3, packets.Count);
                 Assert.Equal(sps, packets[0][header..]);
                 Assert.Equal(pps, packets[1][header..]);
-                Assert.Equal(slice, JoinFuA(packets.GetRange(2, 1), header));
+                Assert.Equal(slice, packets[2][header..]);
             }
         }
 
@@ -82,8 +82,21 @@ namespace RTPLib.Tests
             List<byte[]> packets = RtpH264Standard.GetH264(Video(frame, FRAME_TYPE.PFRAME), ref seq);
 
             Assert.Equal(2, packets.Count);
-            Assert.Equal(first, JoinFuA(packets.GetRange(0, 1), 12));
+            Assert.Equal(first, packets[0][12..]);
             Assert.Equal(second, packets[1][12..]);
+        }
+
+        [Fact]
+        public void A_frame_with_no_listed_unit_gives_no_packet()
+        {
+            MediaObj media = Video(new byte[] { 0, 0, 0, 1 }.Concat(Unit(500, 0x01)).ToArray());
+            ushort seq = 0;
+
+            Assert.Empty(RtpH264Standard.GetH264(media, ref seq));
+            Assert.Empty(RtpH264Standard.GetH264_2(media, ref seq));
+            Assert.Empty(RtpH264StandardRectime.GetH264(media, ref seq, RecTime, Zone));
+            Assert.Empty(RtpH264StandardRectime.GetH264_2(media, ref seq, RecTime, Zone));
+            Assert.Empty(RTPH264.GetH264(media));
         }
 
         [Fact]
@@ -120,13 +133,13 @@ namespace RTPLib.Tests
         }
 
         [Fact]
-        public void RTPH264_sends_a_p_slice_of_header_0x41_in_one_fragment_with_start_and_end_bits()
+        public void RTPH264_sends_a_p_slice_of_header_0x41_that_fits_in_one_packet_whole()
         {
             byte[] slice = Unit(200, 0x41);
             List<byte[]> packets = RTPH264.GetH264(Media(new VideoFrame { m_btFrame = new byte[] { 0, 0, 0, 1 }.Concat(slice).ToArray() }));
 
             Assert.Single(packets);
-            Assert.Equal(slice, JoinFuA(packets, 32));
+            Assert.Equal(slice, packets[0][32..]);
         }
     }
 }

@@ -46,14 +46,22 @@ namespace RTPLib.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void Small_units_are_aggregated_up_to_1400_bytes_and_large_ones_fragmented_in_frame_order(bool rectime)
+        public void Small_units_are_aggregated_up_to_1400_bytes_large_ones_fragmented_and_lone_ones_sent_whole_in_frame_order(bool rectime)
         {
-            byte[][] units = { Unit(100, 0x02, 0x01), Unit(2000, 0x02, 0x01), Unit(700, 0x02, 0x01), Unit(700, 0x02, 0x01) };
+            byte[][] units = { Unit(100, 0x02, 0x01), Unit(2000, 0x02, 0x01), Unit(700, 0x02, 0x01), Unit(700, 0x02, 0x01), Unit(1400, 0x02, 0x01) };
             List<byte[]> packets = GetH265(rectime, Video(AnnexB(units)));
             int headerSize = rectime ? 28 : 12;
 
-            Assert.Equal(new[] { 48, 49, 49, 48 }, packets.Select(p => p[headerSize] >> 1));
+            Assert.Equal(new[] { 1, 49, 49, 48, 1 }, packets.Select(p => p[headerSize] >> 1));
             Assert.Equal(units, H265Units(packets, headerSize));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void A_frame_with_no_start_code_gives_no_packet(bool rectime)
+        {
+            Assert.Empty(GetH265(rectime, Video(Unit(300, 0x02, 0x01))));
         }
 
         static List<byte[]> GetH265(bool rectime, MediaObj media)

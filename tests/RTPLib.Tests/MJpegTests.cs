@@ -78,6 +78,14 @@ namespace RTPLib.Tests
             Assert.Equal(jpeg[^300..], ReadJpeg(packets, rectime ? 28 : 12).scan);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void A_jpeg_of_a_sampling_that_rtp_jpeg_has_no_type_for_gives_no_packet(bool rectime)
+        {
+            Assert.Empty(GetMJPEG(rectime, Jpeg(640, 480, 0x11, 3000)));
+        }
+
         [Fact]
         public void Tables_in_one_dqt_segment_and_a_prefix_before_soi_are_read()
         {
