@@ -49,12 +49,12 @@ namespace RTPLib
 
         private static void RtpHeaderCopy(ref RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader, ref byte[] src)
         {
-            byte[] test = new byte[nRtpHeaderSize];
+            byte[] btRtpHeader = new byte[nRtpHeaderSize];
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RTP_STANDARD_HEADER_EX_REC_TIME)));
             Marshal.StructureToPtr(rtpHeader, ptr, false);
-            Marshal.Copy(ptr, test, 0, nRtpHeaderSize);
+            Marshal.Copy(ptr, btRtpHeader, 0, nRtpHeaderSize);
             Marshal.FreeHGlobal(ptr);
-            Buffer.BlockCopy(test, 0, src, 0, nRtpHeaderSize);
+            Buffer.BlockCopy(btRtpHeader, 0, src, 0, nRtpHeaderSize);
             RtpUtil.ConvertEndian(ref src, 2, 2);   // Sequence Number
             RtpUtil.ConvertEndian(ref src, 4, 4);   // Timestamp
             rtpHeader.nSeqNumber++;

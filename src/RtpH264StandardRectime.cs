@@ -26,7 +26,7 @@ namespace RTPLib
         {
             VideoFrame frame = (VideoFrame)MedObj.m_lstFrame[0];
             List<byte[]> MediaList = new List<byte[]>();
-            List<NALUnit> nal = GetNalUnitList(frame);
+            List<NALUnit> nalUnits = GetNalUnitList(frame);
             RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader;
             int cnt = 0;
 
@@ -51,7 +51,7 @@ namespace RTPLib
             rtpHeader.padding2 = 0;
             rtpHeader.timezone = timezone;
 
-            foreach (NALUnit item in nal)
+            foreach (NALUnit item in nalUnits)
             {
                 switch (item.TYPE)
                 {
@@ -99,7 +99,7 @@ namespace RTPLib
         {
             VideoFrame frame = (VideoFrame)MedObj.m_lstFrame[0];
             List<byte[]> MediaList = new List<byte[]>();
-            List<NALUnit> nal = GetNalUnitList2(frame);
+            List<NALUnit> nalUnits = GetNalUnitList2(frame);
             RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader;
             int cnt = 0;
 
@@ -117,7 +117,7 @@ namespace RTPLib
             rtpHeader.padding2 = 0;
             rtpHeader.timezone = timezone;
 
-            foreach (NALUnit item in nal)
+            foreach (NALUnit item in nalUnits)
             {
                 switch (item.TYPE)
                 {
@@ -162,7 +162,7 @@ namespace RTPLib
         /// </summary>
         private static List<NALUnit> GetNalUnitList(VideoFrame frame)
         {
-            List<NALUnit> nal = new List<NALUnit>();
+            List<NALUnit> nalUnits = new List<NALUnit>();
 
             // Stopping 4 bytes before the end keeps i + 3 in range. The uint subtraction wraps if
             // nLength is below 4.
@@ -177,21 +177,21 @@ namespace RTPLib
                         || frame.m_btFrame[i + 3].Equals(0x25) || frame.m_btFrame[i + 3].Equals(0x61)
                         || frame.m_btFrame[i + 3].Equals(0x41) || frame.m_btFrame[i + 3].Equals(0x21))
                     {
-                        if (nal.Count == 0)
+                        if (nalUnits.Count == 0)
                         {
-                            nal.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
+                            nalUnits.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
                         }
                         else
                         {
-                            nal[nal.Count - 1].End = i - 1;
-                            nal.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
+                            nalUnits[nalUnits.Count - 1].End = i - 1;
+                            nalUnits.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
                         }
                     }
                 }
             }
 
-            if (nal.Count > 0) nal[nal.Count - 1].End = (UInt32)(frame.nLength - 1);
-            return nal;
+            if (nalUnits.Count > 0) nalUnits[nalUnits.Count - 1].End = (UInt32)(frame.nLength - 1);
+            return nalUnits;
         }
 			
 		/// <summary>
@@ -201,7 +201,7 @@ namespace RTPLib
 		/// </summary>
 		private static List<NALUnit> GetNalUnitList2(VideoFrame frame)
         {
-            List<NALUnit> nal = new List<NALUnit>();
+            List<NALUnit> nalUnits = new List<NALUnit>();
 
             for (uint i = 0; i < frame.nLength - 4; ++i)
             {
@@ -214,17 +214,17 @@ namespace RTPLib
                         || frame.m_btFrame[i + 3].Equals(0x25) || frame.m_btFrame[i + 3].Equals(0x61)
                         || frame.m_btFrame[i + 3].Equals(0x41) || frame.m_btFrame[i + 3].Equals(0x21))
                     {
-                        if (nal.Count == 0)
+                        if (nalUnits.Count == 0)
                         {
-                            nal.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
+                            nalUnits.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
 
                             if(frame.m_nFrameType != FRAME_TYPE.I_FRAME)
                                 break;
                         }
                         else
                         {
-                            nal[nal.Count - 1].End = i - 1;
-                            nal.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
+                            nalUnits[nalUnits.Count - 1].End = i - 1;
+                            nalUnits.Add(new NALUnit(i + 3, 0, (NAL_TYPE)frame.m_btFrame[i + 3]));
                         }
                     }
                 }
@@ -234,9 +234,9 @@ namespace RTPLib
             }
 
 
-            if (nal.Count > 0) nal[nal.Count - 1].End = (UInt32)(frame.nLength - 1);
+            if (nalUnits.Count > 0) nalUnits[nalUnits.Count - 1].End = (UInt32)(frame.nLength - 1);
 
-            return nal;
+            return nalUnits;
         }
 
         /// <summary>
@@ -262,14 +262,14 @@ namespace RTPLib
         /// </summary>
         private static void MakeSliceRtpPkt(ref List<byte[]> MediaList, VideoFrame frame, NALUnit nal, ref RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader)
         {
-            UInt32 tmp = nal.Length - 1;
+            UInt32 remainPayloadLength = nal.Length - 1;
             UInt32 pos = nal.Start + 1;
             bool bStart = true;
             byte[] fuIndicator = new byte[2];
 
             // When the remaining length is an exact multiple of 1400, the loop still leaves a
             // final fragment with zero payload bytes to carry the end bit.
-            while (tmp >= nFuPayloadSize)
+            while (remainPayloadLength >= nFuPayloadSize)
             {
                 byte[] nalPkt = new byte[nRtpHeaderSize + nFuIndicatorSize + nFuPayloadSize];
 
@@ -290,7 +290,7 @@ namespace RTPLib
                 RtpHeaderCopy(ref rtpHeader, ref nalPkt);
 
                 MediaList.Add(nalPkt);
-                tmp -= (UInt32)nFuPayloadSize;
+                remainPayloadLength -= (UInt32)nFuPayloadSize;
                 pos += (UInt32)nFuPayloadSize;
             }
 
@@ -306,10 +306,10 @@ namespace RTPLib
                 fuIndicator[1] = (byte)((frame.m_btFrame[nal.Start] & 0x1F) | 64);
             }
 
-            byte[] lastPkt = new byte[nRtpHeaderSize + nFuIndicatorSize + tmp];
+            byte[] lastPkt = new byte[nRtpHeaderSize + nFuIndicatorSize + remainPayloadLength];
             Buffer.BlockCopy(fuIndicator, 0, lastPkt, nRtpHeaderSize, nFuIndicatorSize);
             Buffer.BlockCopy(frame.m_btFrame, (int)pos, lastPkt,
-                nRtpHeaderSize + nFuIndicatorSize, (int)tmp);
+                nRtpHeaderSize + nFuIndicatorSize, (int)remainPayloadLength);
 
             RtpHeaderCopy(ref rtpHeader, ref lastPkt);
             MediaList.Add(lastPkt);
@@ -323,13 +323,13 @@ namespace RTPLib
         /// </summary>
         private static void RtpHeaderCopy(ref RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader, ref byte[] src)
         {
-            byte[] test = new byte[nRtpHeaderSize];
+            byte[] btRtpHeader = new byte[nRtpHeaderSize];
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RTP_STANDARD_HEADER_EX_REC_TIME)));
             Marshal.StructureToPtr(rtpHeader, ptr, false);
-            Marshal.Copy(ptr, test, 0, nRtpHeaderSize);
+            Marshal.Copy(ptr, btRtpHeader, 0, nRtpHeaderSize);
             Marshal.FreeHGlobal(ptr);
 
-            Buffer.BlockCopy(test, 0, src, 0, nRtpHeaderSize);
+            Buffer.BlockCopy(btRtpHeader, 0, src, 0, nRtpHeaderSize);
             RtpUtil.ConvertEndian(ref src, 2, 2);   // Sequence Number
             RtpUtil.ConvertEndian(ref src, 4, 4);   // Timestamp
             RtpUtil.ConvertEndian(ref src, 16, 4);   // RecTime

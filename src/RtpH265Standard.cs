@@ -32,16 +32,16 @@ namespace RTPLib
             List<H265NALUnit> nalus = GetNalUnitList(frame);
             List<H265NALUnit> AggregationList = new List<H265NALUnit>();
 
-            RTP_STANDARD_HEADER zHdr = new RTP_STANDARD_HEADER();
+            RTP_STANDARD_HEADER rtpHeader = new RTP_STANDARD_HEADER();
             // Read as one 16-bit value, 0x6280 gives 0x80 in the first byte and 0x62 in the
             // second, which is version 2 with payload type 98. The marker bit in the second byte
             // starts cleared.
-            zHdr.nRTPHead = 0x6280;
-            zHdr.nSeqNumber = nSeqNum;
+            rtpHeader.nRTPHead = 0x6280;
+            rtpHeader.nSeqNumber = nSeqNum;
             // The frame timestamp is multiplied by 90 to get the 90 kHz video clock, so a
             // timestamp of 40 becomes 3600. All packets of the frame share this value.
-            zHdr.nTimeStamp = frame.m_nTimeStamp * 90;
-            zHdr.nSyncSrcID = MedObj.m_nMediaID;
+            rtpHeader.nTimeStamp = frame.m_nTimeStamp * 90;
+            rtpHeader.nSyncSrcID = MedObj.m_nMediaID;
 
             foreach (H265NALUnit nal in nalus)
             {
@@ -51,15 +51,15 @@ namespace RTPLib
                 {
                     case H265_NAL_UNIT_TYPE.NAL_IDR_W_RADL:
                     case H265_NAL_UNIT_TYPE.NAL_IDR_N_LP:
-                        if (AggregationList.Count > 0) MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                        if (AggregationList.Count > 0) MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref rtpHeader);
                         AggregationList.Clear();
                         if (nal.Length > nFuPayloadSize)
                         {
-                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref zHdr);
+                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         }
                         else
                         {
-                            MakeSingleRtpPkt(ref MediaList, frame, nal, ref zHdr);
+                            MakeSingleRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         }
 
                         break;
@@ -81,11 +81,11 @@ namespace RTPLib
                         {
                             if (AggregationList.Count > 0) //if AggregationList has data, then make Aggregation packet
                             {
-                                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref rtpHeader);
                                 AggregationList.Clear();
                             }
 
-                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref zHdr);
+                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         }
 
                         break;
@@ -94,7 +94,7 @@ namespace RTPLib
 
             if (AggregationList.Count > 0) //if AggregationList has data, then make Aggregation packet
             {
-                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref rtpHeader);
                 AggregationList.Clear();
             }
 
@@ -107,7 +107,7 @@ namespace RTPLib
 
             // The header copy advances the sequence number after each packet, so this hands the
             // next free number back to the caller.
-            nSeqNum = zHdr.nSeqNumber;
+            nSeqNum = rtpHeader.nSeqNumber;
             return MediaList;
         }
 

@@ -31,25 +31,25 @@ namespace RTPLib
             List<H265NALUnit> nalus = GetNalUnitList(frame);
             List<H265NALUnit> AggregationList = new List<H265NALUnit>();
 
-            RTP_STANDARD_HEADER_EX_REC_TIME zHdr = new RTP_STANDARD_HEADER_EX_REC_TIME();
+            RTP_STANDARD_HEADER_EX_REC_TIME rtpHeader = new RTP_STANDARD_HEADER_EX_REC_TIME();
             // The extra 0x10 sets the extension bit in the first header byte, next to version 2
             // and payload type 98.
-            zHdr.nRTPHead = 0x6290;
-            zHdr.nSeqNumber = nSeqNum;
-            zHdr.nTimeStamp = frame.m_nTimeStamp * 90;
-            zHdr.nSyncSrcID = MedObj.m_nMediaID;
+            rtpHeader.nRTPHead = 0x6290;
+            rtpHeader.nSeqNumber = nSeqNum;
+            rtpHeader.nTimeStamp = frame.m_nTimeStamp * 90;
+            rtpHeader.nSyncSrcID = MedObj.m_nMediaID;
 
-            zHdr.bExtProfile = new byte[2];
-            zHdr.bExtProfile[0] = 0x4d;
-            zHdr.bExtProfile[1] = 0x47;
+            rtpHeader.bExtProfile = new byte[2];
+            rtpHeader.bExtProfile[0] = 0x4d;
+            rtpHeader.bExtProfile[1] = 0x47;
             // Stored as 0x0300 with no byte swap, so on a little-endian host the wire bytes are 00
             // 03, which is three 32-bit words of extension data after the extension's own 4-byte
             // header.
-            zHdr.nExtLength = 0x0300;
-            zHdr.nRecTime = rectime + RTP_DEF_VALUE.NTP_VALUE;
-            zHdr.padding1 = 0;
-            zHdr.padding2 = 0;
-            zHdr.timezone = timezone;
+            rtpHeader.nExtLength = 0x0300;
+            rtpHeader.nRecTime = rectime + RTP_DEF_VALUE.NTP_VALUE;
+            rtpHeader.padding1 = 0;
+            rtpHeader.padding2 = 0;
+            rtpHeader.timezone = timezone;
             
 
             foreach (H265NALUnit nal in nalus)
@@ -58,15 +58,15 @@ namespace RTPLib
                 {
                     case H265_NAL_UNIT_TYPE.NAL_IDR_W_RADL:
                     case H265_NAL_UNIT_TYPE.NAL_IDR_N_LP:
-                        if (AggregationList.Count > 0) MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                        if (AggregationList.Count > 0) MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref rtpHeader);
                         AggregationList.Clear();
                         if (nal.Length > nFuPayloadSize)
                         {
-                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref zHdr);
+                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         }
                         else
                         {
-                            MakeSingleRtpPkt(ref MediaList, frame, nal, ref zHdr);
+                            MakeSingleRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         }
 
                         break;
@@ -88,11 +88,11 @@ namespace RTPLib
                         {
                             if (AggregationList.Count > 0) //if AggregationList has data, then make Aggregation packet
                             {
-                                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref rtpHeader);
                                 AggregationList.Clear();
                             }
 
-                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref zHdr);
+                            MakeFragmentationRtpPkt(ref MediaList, frame, nal, ref rtpHeader);
                         }
 
                         break;
@@ -101,7 +101,7 @@ namespace RTPLib
 
             if (AggregationList.Count > 0) //if AggregationList has data, then make Aggregation packet
             {
-                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref zHdr);
+                MakeAggregationRtpPkt(ref MediaList, frame, AggregationList, ref rtpHeader);
                 AggregationList.Clear();
             }
 
@@ -111,7 +111,7 @@ namespace RTPLib
             }
 
             // This returns the next unused sequence number to the caller.
-            nSeqNum = zHdr.nSeqNumber;
+            nSeqNum = rtpHeader.nSeqNumber;
             return MediaList;
         }
 

@@ -119,11 +119,11 @@ namespace RTPLib
         /// Fills the RTP JPEG main header from the frame's marker segments. Q = 255 means the
         /// quantization tables are sent in-band.
         /// </summary>
-        static void SetParamsFromHeader(VideoFrame frame, JPEG_INFO jpegInfo, ref JPEG_MAIN_HEADER jpegMainHeader, ref JPEG_RESTART_MARKER_HEADER jpegRestartMakerHeader)
+        static void SetParamsFromHeader(VideoFrame frame, JPEG_INFO jpegInfo, ref JPEG_MAIN_HEADER jpegMainHeader, ref JPEG_RESTART_MARKER_HEADER jpegRestartMarkerHeader)
         {
             jpegMainHeader.nQ = 0xFF;
 
-            jpegRestartMakerHeader.nFLRestartCount = 0xFFFF;
+            jpegRestartMarkerHeader.nFLRestartCount = 0xFFFF;
 
             // Type comes from the luma sampling found in SOF0. Bit 64 is added when a restart
             // interval exists.
@@ -151,7 +151,7 @@ namespace RTPLib
                 if (frame_temp[i] == (0xFF) && frame_temp[i + 1] == (0xDD))
                 {
                     // The restart interval sits after the DRI marker and its 2-byte length.
-                    jpegRestartMakerHeader.nRestartInterval = (ushort)((frame_temp[i + 4] << 8) | frame_temp[i + 5]);
+                    jpegRestartMarkerHeader.nRestartInterval = (ushort)((frame_temp[i + 4] << 8) | frame_temp[i + 5]);
                 }
 
                 // SOS

@@ -49,7 +49,7 @@ namespace RTPLib
             JPEG_INFO jpegInfo = new JPEG_INFO();
             JPEG_MAIN_HEADER jpegMainHeader = new JPEG_MAIN_HEADER();
             jpegMainHeader.nFragmentOffset = new byte[3];
-            JPEG_RESTART_MARKER_HEADER jpegRestartMakerHeader = new JPEG_RESTART_MARKER_HEADER();
+            JPEG_RESTART_MARKER_HEADER jpegRestartMarkerHeader = new JPEG_RESTART_MARKER_HEADER();
             JPEG_QUANTIZATION_TABLE jpegQuantizationTable = new JPEG_QUANTIZATION_TABLE();
 
             jpegQuantizationTable.table = new byte[128];
@@ -61,7 +61,7 @@ namespace RTPLib
                 return MediaList;
 
             /* Jpeg Main Header Setting */
-            SetParamsFromHeader(frame, jpegInfo, ref jpegMainHeader, ref jpegRestartMakerHeader);
+            SetParamsFromHeader(frame, jpegInfo, ref jpegMainHeader, ref jpegRestartMarkerHeader);
             SetQuantizationTable(frame, jpegInfo, ref jpegQuantizationTable);
 
             /* Rtp Standard Extension Header Setting */
@@ -88,9 +88,9 @@ namespace RTPLib
 
             /* Make Rtp Packet */
             if(jpegMainHeader.nType >= 64)
-                MakeRtpPkt(ref MediaList, frame, ref rtpHeader, jpegInfo, jpegMainHeader, jpegRestartMakerHeader, jpegQuantizationTable);
+                MakeRtpPkt(ref MediaList, frame, ref rtpHeader, jpegInfo, jpegMainHeader, jpegRestartMarkerHeader, jpegQuantizationTable);
             else
-                MakeRtpPktType2(ref MediaList, frame, ref rtpHeader, jpegInfo, jpegMainHeader, jpegRestartMakerHeader, jpegQuantizationTable);
+                MakeRtpPktType2(ref MediaList, frame, ref rtpHeader, jpegInfo, jpegMainHeader, jpegRestartMarkerHeader, jpegQuantizationTable);
 
             /* Sequence Number is start after sending media first time */
             nSeqNum = rtpHeader.nSeqNumber;
@@ -107,11 +107,11 @@ namespace RTPLib
         /// Scans the JPEG header for SOF0 and DRI and stops at SOS. It fills the RTP/JPEG main
         /// header fields, which store width and height in units of 8 pixels.
         /// </summary>
-        private static void SetParamsFromHeader(VideoFrame frame, JPEG_INFO jpegInfo, ref JPEG_MAIN_HEADER jpegMainHeader, ref JPEG_RESTART_MARKER_HEADER jpegRestartMakerHeader)
+        private static void SetParamsFromHeader(VideoFrame frame, JPEG_INFO jpegInfo, ref JPEG_MAIN_HEADER jpegMainHeader, ref JPEG_RESTART_MARKER_HEADER jpegRestartMarkerHeader)
         {
             jpegMainHeader.nQ = 0xFF;
             /* default setting restart interval count */
-            jpegRestartMakerHeader.nFLRestartCount = 0xFFFF;
+            jpegRestartMarkerHeader.nFLRestartCount = 0xFFFF;
             // The RTP/JPEG type is the subsampling type, plus 64 when a restart interval exists.
             jpegMainHeader.nType = (byte)(jpegInfo.type | (jpegInfo.dri != 0 ? 64 : 0));
 
@@ -132,7 +132,7 @@ namespace RTPLib
                 if (src[i] == 0xFF && src[i + 1] == 0xDD)
                 {
                     /* get restart interval */
-                    jpegRestartMakerHeader.nRestartInterval = (ushort)((src[i + 4] << 8) | src[i + 5]);
+                    jpegRestartMarkerHeader.nRestartInterval = (ushort)((src[i + 4] << 8) | src[i + 5]);
                 }
 
                 if (src[i] == 0xFF && src[i + 1] == 0xDA)
