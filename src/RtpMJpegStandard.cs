@@ -129,7 +129,6 @@ namespace RTPLib
             // interval exists.
             jpegMainHeader.nType = (byte)(jpegInfo.type | (jpegInfo.dri != 0 ? 64 : 0));
 
-            bool find_headers = false;
             // Scans only the header area before the entropy-coded data, and stops at SOS. It reads
             // up to 8 bytes past i, so it relies on the header being followed by more bytes.
             for (int i = 0; i < jpegInfo.headerSize; i++)
@@ -144,7 +143,6 @@ namespace RTPLib
                     // equals the value >> 3, truncated to a byte. For example, 480 gives 60.
                     jpegMainHeader.nHeight = (byte)((frame_temp[i + 5] << 5) | ((frame_temp[i + 6] & 0xF8) >> 3));
                     jpegMainHeader.nWidth = (byte)((frame_temp[i + 7] << 5) | ((frame_temp[i + 8] & 0xF8) >> 3));
-                    find_headers = true;
                 }
 
                 //DRI
@@ -426,7 +424,7 @@ namespace RTPLib
                     RtpHeaderCopy(ref rtpHeader, ref headerData);
                     JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);
                     JpegRestartMarkerHeaderCopy(jpegRestartMarkerHeader, ref headerData, 20);
-                    JpegQuantizationTableCopy(jpegQuantizationTable, ref headerData, 24);
+                    JpegQuantizationTableCopy(jpegQuantizationTable, ref headerData, nRtpHeaderSize + nJPEGHeaderSize);
 
                     // 1414 - 12 - 12 - 132 = 1258 bytes of scan data fit in the first packet.
                     Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + nJPEGHeaderSize + 132, Math.Min(remain, 1258));
@@ -456,9 +454,9 @@ namespace RTPLib
                         JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);
                     JpegRestartMarkerHeaderCopy(jpegRestartMarkerHeader, ref headerData, 20);
 
-                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + nJPEGHeaderSize, 1390);
-                    frameStart += 1390;
-                    fragmentOffset += 1390;
+                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + nJPEGHeaderSize, nRtpPayloadSize);
+                    frameStart += nRtpPayloadSize;
+                    fragmentOffset += nRtpPayloadSize;
                     remain -= nRtpPayloadSize;
                 }
                 MediaList.Add(headerData);
@@ -491,7 +489,7 @@ namespace RTPLib
                     {
                         RtpHeaderCopy(ref rtpHeader, ref headerData);//RTPéêñ„ç 12byte
 						JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);//JPEGRTPéêñ„ç 8byte
-						JpegQuantizationTableCopy(jpegQuantizationTable, ref headerData, 20);//QUANTIZ TABLEíŒálèëÇ´ 132byte
+						JpegQuantizationTableCopy(jpegQuantizationTable, ref headerData, nRtpHeaderSize + jpegHeaderSize);//QUANTIZ TABLEíŒálèëÇ´ 132byte
                     }
                
 
@@ -520,9 +518,9 @@ namespace RTPLib
                    
                     RtpHeaderCopy(ref rtpHeader, ref headerData); 
 					JpegMainHeaderCopy(jpegMainHeader, ref headerData, fragmentOffset);
-                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + jpegHeaderSize, 1394);   
+                    Buffer.BlockCopy(frame.m_btFrame, frameStart, headerData, nRtpHeaderSize + jpegHeaderSize, nValidPayloadSize);   
                     
-                    frameStart += 1394;
+                    frameStart += nValidPayloadSize;
                     fragmentOffset += nValidPayloadSize;
                     remain -= nValidPayloadSize;
                 }

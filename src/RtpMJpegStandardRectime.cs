@@ -34,8 +34,6 @@ namespace RTPLib
         /// </summary>
         private static readonly int nRtpPayloadSize = nUdpPackSize - nUdpHeaderSize - nRtpHeaderSize - nJPEGHeaderSize;
 
-        private static readonly int nLast = nUdpPackSize - nUdpHeaderSize - nRtpHeaderSize - nJPEGHeaderSize;
-
         //*****************************************************************************
         // -- public method
         //*****************************************************************************
@@ -115,7 +113,6 @@ namespace RTPLib
             // The RTP/JPEG type is the subsampling type, plus 64 when a restart interval exists.
             jpegMainHeader.nType = (byte)(jpegInfo.type | (jpegInfo.dri != 0 ? 64 : 0));
 
-            bool bSOF = false;
             byte[] src = frame.m_btFrame;
             for (int i = 0; i < jpegInfo.headerSize; i++)
             {
@@ -126,7 +123,6 @@ namespace RTPLib
                     // 1080 gives 135. Sizes above 2040 do not fit.
                     jpegMainHeader.nHeight = (byte)((src[i + 5] << 5) | (src[i + 6] >> 3));
                     jpegMainHeader.nWidth = (byte)((src[i + 7] << 5) | (src[i + 8] >> 3));
-                    bSOF = true;
                 }
 
                 if (src[i] == 0xFF && src[i + 1] == 0xDD)
@@ -147,7 +143,6 @@ namespace RTPLib
         private static void SetQuantizationTable(VideoFrame frame, JPEG_INFO jpegInfo, ref JPEG_QUANTIZATION_TABLE jpegQuantizationTable)
         {
             int nQuantCount = 0;
-            int tableCount = 0;
             byte[] src = frame.m_btFrame;
 
             /* default setting */
@@ -446,39 +441,36 @@ namespace RTPLib
             int nSrcCopyIndex = jpegInfo.headerSize;
             bool bFirst = true;
 
-
-            int emptyHuffmanLength = 8;
-
             // 1456 - 42 - 28 - 8 = 1378 bytes of data per full packet when only the 8-byte main
             // header is present.
-            int nSingleRTPPayloadSize = (nUdpPackSize - nUdpHeaderSize - nRtpHeaderSize - emptyHuffmanLength);
+            int nSingleRTPPayloadSize = (nUdpPackSize - nUdpHeaderSize - nRtpHeaderSize - nJpegMainHeaderSize);
             do
             {
                 byte[] src = null;
 
                 if (bFirst)
                 {
-                    src = new byte[nRtpHeaderSize + emptyHuffmanLength + nJpegQuantizationTableSize + Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize + 4)];
+                    src = new byte[nRtpHeaderSize + nJpegMainHeaderSize + nJpegQuantizationTableSize + Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize + nJpegRestartMarkerHeaderSize)];
 
                     RtpHeaderCopy(ref rtpHeader, ref src);
                     JpegMainHeaderCopy(jpegMainHeader, ref src, offset);
                     JpegQuantizationTableCopy(jpegQuantizationTable, ref src, nRtpHeaderSize + nJpegMainHeaderSize);
                     Buffer.BlockCopy(frame.m_btFrame, nSrcCopyIndex, src,
-                            nRtpHeaderSize + emptyHuffmanLength + nJpegQuantizationTableSize, Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize + 4));
+                            nRtpHeaderSize + nJpegMainHeaderSize + nJpegQuantizationTableSize, Math.Min(payloadLen, nRtpPayloadSize - nJpegQuantizationTableSize + nJpegRestartMarkerHeaderSize));
 
-                    nSrcCopyIndex += nRtpPayloadSize - nJpegQuantizationTableSize + 4;
-                    payloadLen -= nRtpPayloadSize - nJpegQuantizationTableSize + 4;
-                    offset += nRtpPayloadSize - nJpegQuantizationTableSize + 4;
+                    nSrcCopyIndex += nRtpPayloadSize - nJpegQuantizationTableSize + nJpegRestartMarkerHeaderSize;
+                    payloadLen -= nRtpPayloadSize - nJpegQuantizationTableSize + nJpegRestartMarkerHeaderSize;
+                    offset += nRtpPayloadSize - nJpegQuantizationTableSize + nJpegRestartMarkerHeaderSize;
                     bFirst = false;
                 }
                 else if (payloadLen < nSingleRTPPayloadSize)
                 {
-                    src = new byte[payloadLen + nRtpHeaderSize + emptyHuffmanLength];
+                    src = new byte[payloadLen + nRtpHeaderSize + nJpegMainHeaderSize];
 
                     RtpHeaderCopy(ref rtpHeader, ref src);
                     JpegMainHeaderCopy(jpegMainHeader, ref src, offset);
                     Buffer.BlockCopy(frame.m_btFrame, nSrcCopyIndex, src,
-                            (nRtpHeaderSize + emptyHuffmanLength), payloadLen);
+                            (nRtpHeaderSize + nJpegMainHeaderSize), payloadLen);
 
                     payloadLen -= nSingleRTPPayloadSize;
                 }
@@ -489,9 +481,9 @@ namespace RTPLib
                     RtpHeaderCopy(ref rtpHeader, ref src);
                     JpegMainHeaderCopy(jpegMainHeader, ref src, offset);
                     Buffer.BlockCopy(frame.m_btFrame, nSrcCopyIndex, src,
-                            (nRtpHeaderSize + emptyHuffmanLength), nRtpPayloadSize + 4);
+                            (nRtpHeaderSize + nJpegMainHeaderSize), nRtpPayloadSize + nJpegRestartMarkerHeaderSize);
 
-                    nSrcCopyIndex += nRtpPayloadSize + 4;
+                    nSrcCopyIndex += nRtpPayloadSize + nJpegRestartMarkerHeaderSize;
                     offset += nSingleRTPPayloadSize;
                     payloadLen -= nSingleRTPPayloadSize;
                 }
