@@ -48,7 +48,7 @@ namespace RTPLib
             rtpHeader.nTimeStamp            = CommUtil.ConvertSystemTimeToLocalTimeT( frame.m_tRecTime);
             rtpHeader.nSyncSrcID            = MedObj.m_nMediaID;
             /* Profile-Defined ID is defined 'YJ' ((byte)89, (byte)74) */
-            rtpHeader.bExtProfile           = new byte[] {0x59, (byte)74};            
+            rtpHeader.bExtProfile           = new byte[] {0x59, 74};            
             rtpHeader.nExtLength            = 512 * 2; // unit is word( 2 byte )
             /* Video Width/Height size */
             rtpHeader.nExtention1 			= (uint)frame.m_nWidth; // width
@@ -217,7 +217,7 @@ namespace RTPLib
                 Buffer.BlockCopy(FuIndicator, 0, src1, nRtpHeaderSize, 2);
 			    /* Slice data copy */
                 Buffer.BlockCopy(frame.m_btFrame, (int)dstOffset, 
-                        src1, (nRtpHeaderSize + nFuIndicatorSize), (int)nFuPayloadSize);
+                        src1, (nRtpHeaderSize + nFuIndicatorSize), nFuPayloadSize);
 			    /* Rtp Header copy */
 			    RtpHeaderCopy(rtpHeader, ref src1);
 

@@ -26,8 +26,8 @@ namespace RTPLib
             rtpHeader.nTimeStamp = frame.m_nTimeStamp * 8;
             rtpHeader.nSyncSrcID = MedObj.m_nMediaID + 1000;
             rtpHeader.bExtProfile = new byte[2];
-            rtpHeader.bExtProfile[0] = (byte)0x4D;
-            rtpHeader.bExtProfile[1] = (byte)0x47;
+            rtpHeader.bExtProfile[0] = 0x4D;
+            rtpHeader.bExtProfile[1] = 0x47;
             rtpHeader.nExtLength = 0x0300;
             rtpHeader.nRecTime = rectime + RTP_DEF_VALUE.NTP_VALUE; 
             rtpHeader.padding1 = 0;

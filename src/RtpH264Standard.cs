@@ -275,7 +275,7 @@ namespace RTPLib
 
                     data = new byte[nRtpHeaderSize + nFuIndicatorSize + dataSize];
                     Buffer.BlockCopy(header, 0, data, nRtpHeaderSize, 2);  //Indicator Fu_header
-                    Buffer.BlockCopy(frame.m_btFrame, (int)dataStart, data, nRtpHeaderSize + nFuIndicatorSize, (int)dataSize);  //데이터
+                    Buffer.BlockCopy(frame.m_btFrame, (int)dataStart, data, nRtpHeaderSize + nFuIndicatorSize, dataSize);  //데이터
                     // The RTP header is written last, so this call also advances the sequence
                     // number for the next fragment.
                     RtpHeaderCopy(ref rtpHeader, ref data);         // RTP Header
@@ -307,7 +307,7 @@ namespace RTPLib
                     RtpHeaderCopy(ref rtpHeader, ref data);
 
                     MediaList.Add(data);
-                    dataSize -= (int)nFuPayloadSize;
+                    dataSize -= nFuPayloadSize;
                     dataStart += (uint)(nFuPayloadSize);
                 }
             }

@@ -41,8 +41,8 @@ namespace RTPLib
             rtpHeader.nTimeStamp = frame.m_nTimeStamp * 90;
             rtpHeader.nSyncSrcID = MedObj.m_nMediaID;
             rtpHeader.bExtProfile = new byte[2];
-            rtpHeader.bExtProfile[0] = (byte)0x4D;
-            rtpHeader.bExtProfile[1] = (byte)0x47;
+            rtpHeader.bExtProfile[0] = 0x4D;
+            rtpHeader.bExtProfile[1] = 0x47;
             // Once the header bytes are swapped, this reads as an extension length of 3 words, or
             // 12 bytes, after the 4-byte profile and length field.
             rtpHeader.nExtLength = 0x0300;
@@ -84,7 +84,7 @@ namespace RTPLib
 
             // 마지막 패킷 Makret Bit는 1로 변경
             if (MediaList.Count != 0)
-                MediaList[MediaList.Count - 1][1] = (byte)0xE2;
+                MediaList[MediaList.Count - 1][1] = 0xE2;
 
             // Because RtpHeaderCopy increments the struct copy for each packet, this is the value
             // after the last packet.
@@ -109,8 +109,8 @@ namespace RTPLib
             rtpHeader.nTimeStamp = frame.m_nTimeStamp * 90;
             rtpHeader.nSyncSrcID = MedObj.m_nMediaID;
             rtpHeader.bExtProfile = new byte[2];
-            rtpHeader.bExtProfile[0] = (byte)0x4D;
-            rtpHeader.bExtProfile[1] = (byte)0x47;
+            rtpHeader.bExtProfile[0] = 0x4D;
+            rtpHeader.bExtProfile[1] = 0x47;
             rtpHeader.nExtLength = 0x0300;
             rtpHeader.nRecTime = rectime + RTP_DEF_VALUE.NTP_VALUE; 
             rtpHeader.padding1 = 0;
@@ -148,7 +148,7 @@ namespace RTPLib
 
             // 마지막 패킷 Makret Bit는 1로 변경
             if (MediaList.Count != 0)
-                MediaList[MediaList.Count - 1][1] = (byte)0xE2;
+                MediaList[MediaList.Count - 1][1] = 0xE2;
 
             nSeqNum = rtpHeader.nSeqNumber;
             return MediaList;

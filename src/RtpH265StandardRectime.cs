@@ -136,13 +136,13 @@ namespace RTPLib
                         header[1] = frame.m_btFrame[i + 4];
 
                         if (nalus.Count == 0)
-                            nalus.Add(new H265NALUnit((uint)(i + 3), 0, (H265_NAL_UNIT_TYPE)type, header));
+                            nalus.Add(new H265NALUnit(i + 3, 0, (H265_NAL_UNIT_TYPE)type, header));
                         else
                         {
                             // A 4-byte start code leaves its leading zero at the end of the
                             // previous unit.
                             nalus[nalus.Count - 1].End = i - 1;
-                            nalus.Add(new H265NALUnit((uint)(i + 3), 0, (H265_NAL_UNIT_TYPE)type, header));
+                            nalus.Add(new H265NALUnit(i + 3, 0, (H265_NAL_UNIT_TYPE)type, header));
                         }
                     }
                 }
@@ -271,9 +271,6 @@ namespace RTPLib
             NalUnitHeader[0] = (byte)(NalUnitHeader[0] & 128);  // & 1000 0000
             NalUnitHeader[0] += 0x62;
 
-            NalUnitHeader[1] = NalUnitHeader[1];
-
-            rtpFuHeader[0] = 0;
             rtpFuHeader[0] = (byte)(nal.TYPE);
 
             while (true)

@@ -11,7 +11,7 @@ namespace RTPLib
     /// Packs one Motion-JPEG frame into RTP packets with the JPEG payload headers. All sizes below
     /// are fixed, so every full packet has the same length.
     /// </summary>
-    public unsafe class RtpMJpegStandard 
+    public class RtpMJpegStandard 
     {
         static readonly int nUdpPackSize    = 1456; 
         static readonly int nUdpHeaderSize  = 42;  

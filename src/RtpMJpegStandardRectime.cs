@@ -70,7 +70,7 @@ namespace RTPLib
             /* Sequence Number is start after registration */
             rtpHeader.nSeqNumber        = nSeqNum;
             /* Time stamp is image capture time */
-            rtpHeader.nTimeStamp        = (uint)(frame.m_nTimeStamp * 90);
+            rtpHeader.nTimeStamp        = frame.m_nTimeStamp * 90;
             /* Sync Source ID of StreamServer, may be changed */
             rtpHeader.nSyncSrcID        = MedObj.m_nMediaID;
             /* Profile-Defined ID is defined 'MG' ((byte)77, (byte)71) */
